@@ -234,6 +234,7 @@ namespace PowerEdgeMonitor.Tests
             File.WriteAllText(StatePath, "<StateData><Active>");
             File.WriteAllText(StatePath + ".tmp", "");
             Assert.Throws<InvalidDataException>(() => new AlertManager(new Settings()));
+            File.Delete(Path.Combine(Settings.DirectoryPath, "monitor.log"));
             Assert.Equal(1, Program.Main(new string[0]));
             Assert.Contains("ERROR Monitor run stopped: Unable to read alert state", File.ReadAllText(Path.Combine(Settings.DirectoryPath, "monitor.log")));
             StringWriter output = new StringWriter();

@@ -112,7 +112,9 @@ namespace PowerEdgeMonitor
                     // Mail with no recognisable fault key, such as recovery notices, always stays
                     // in the queue.
                     if (key == null || stillPresentKeys.Contains(key)) continue;
-                    clearedQueuedKeys.Add(key);
+                    // Only a dropped first alert means the recipient never heard of this fault.
+                    if (mail.Body.IndexOf("NEW HARDWARE FAULT", StringComparison.OrdinalIgnoreCase) >= 0)
+                        clearedQueuedKeys.Add(key);
                     state.Queue.Remove(mail);
                     Log.Write("Discarded obsolete queued fault email: " + key);
                 }
@@ -170,8 +172,8 @@ namespace PowerEdgeMonitor
                     // Alarms whose key starts with "redfish" are treated as belonging to that
                     // backend. Any other backend setting clears alarms of either kind.
                     if (backend.Equals("OMSA", StringComparison.OrdinalIgnoreCase) && cleared.Key.StartsWith("redfish", StringComparison.OrdinalIgnoreCase)) continue;
-                    // If the alert for this fault was still unsent and has just been dropped, no
-                    // recovery mail follows, so the recipient never gets a recovery without its
+                    // If the first alert for this fault was still unsent and has just been dropped,
+                    // no recovery mail follows, so the recipient never gets a recovery without its
                     // alert.
                     if (!clearedQueuedKeys.Contains(cleared.Key) && config.Yes("Monitoring", "SendRecoveryEmail", true))
                         Enqueue(config.ServerLabel + " - hardware recovered",

@@ -226,6 +226,11 @@ namespace PowerEdgeMonitor.Tests
             Assert.Single(State().Queue);
             Process(Scan(true, "chassis fans/Fan1=Warning"));
             Assert.Empty(State().Queue);
+            // Fan1's first alert went out, so dropping its unsent escalation still lets the recovery through.
+            Process(Scan(true, "chassis fans/Fan1=Critical"));
+            Configure();
+            Process(Scan(true));
+            Assert.Contains("RECOVERED", Assert.Single(Mail()));
         }
 
         [Fact]

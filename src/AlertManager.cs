@@ -19,12 +19,11 @@ namespace PowerEdgeMonitor
 
         public static int ResetSavedState()
         {
-            string path = StateFile;
-            string temporary = path + ".tmp";
+            string temporary = StateFile + ".tmp";
             int removed = 0;
-            if (File.Exists(path))
+            if (File.Exists(StateFile))
             {
-                File.Delete(path);
+                File.Delete(StateFile);
                 removed++;
             }
             if (File.Exists(temporary))

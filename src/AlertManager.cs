@@ -250,10 +250,7 @@ namespace PowerEdgeMonitor
 
         string AlertSubject(Fault f)
         {
-            string detail = f.Key.StartsWith("chassis batteries/", StringComparison.OrdinalIgnoreCase)
-                ? f.Detail
-                : f.Detail;
-            detail = detail.Replace("\r", " ").Replace("\n", " ");
+            string detail = f.Detail.Replace("\r", " ").Replace("\n", " ");
             // Example: a 120-character detail becomes its first 90 characters plus "...".
             if (detail.Length > 90) detail = detail.Substring(0, 90) + "...";
             return config.ServerLabel + " - " + f.Severity + " - " + detail;
